@@ -111,6 +111,7 @@ namespace BridgeThunderbirdBrimevo
             }
             else if (message.StartsWith("FOCUS_CHECK_TEXT"))
             {
+                Program.MessageClient.FocusWindow();
             }
             else
             {
