@@ -67,42 +67,15 @@ namespace Fleck
         {
             try
             {
-                NetworkStream stream = client.GetStream();
-                String key = null;
-                for (String line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))
-                {
-                    int colon = line.IndexOf(':');
-                    String name = colon > 0 ? line.Substring(0, colon).Trim() : "";
-                    if (name.Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))
-                    {
-                        key = line.Substring(colon + 1).Trim();
-                    }
-                    else if (name.Equals("Origin", StringComparison.OrdinalIgnoreCase))
-                    {
-                        ConnectionInfo.Origin = line.Substring(colon + 1).Trim();
-                    }
-                }
-                if (key == null)
-                {
-                    return;
-                }
-                String accept = Convert.ToBase64String(SHA1.Create().ComputeHash(
-                    Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-                Byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n"
-                    + "Connection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
-                stream.Write(response, 0, response.Length);
-                Socket = WebSocketProtocol.CreateFromStream(stream, true, null, Timeout.InfiniteTimeSpan);
+                Socket = Handshake(client.GetStream());
             }
             catch (IOException)
             {
-                return;
             }
-            finally
+            if (Socket == null)
             {
-                if (Socket == null)
-                {
-                    client.Close();
-                }
+                client.Close();
+                return;
             }
 
             OnOpen();
@@ -142,6 +115,35 @@ namespace Fleck
             }
             client.Close();
             OnClose();
+        }
+
+        // Answers the opening handshake; null when the request is no WebSocket request.
+        private WebSocket Handshake(NetworkStream stream)
+        {
+            String key = null;
+            for (String line = ReadLine(stream); line.Length > 0; line = ReadLine(stream))
+            {
+                int colon = line.IndexOf(':');
+                String name = colon > 0 ? line.Substring(0, colon).Trim() : "";
+                if (name.Equals("Sec-WebSocket-Key", StringComparison.OrdinalIgnoreCase))
+                {
+                    key = line.Substring(colon + 1).Trim();
+                }
+                else if (name.Equals("Origin", StringComparison.OrdinalIgnoreCase))
+                {
+                    ConnectionInfo.Origin = line.Substring(colon + 1).Trim();
+                }
+            }
+            if (key == null)
+            {
+                return null;
+            }
+            String accept = Convert.ToBase64String(SHA1.Create().ComputeHash(
+                Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            Byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n"
+                + "Connection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+            stream.Write(response, 0, response.Length);
+            return WebSocketProtocol.CreateFromStream(stream, true, null, Timeout.InfiniteTimeSpan);
         }
 
         private static String ReadLine(Stream stream)
