@@ -215,14 +215,20 @@ namespace BrimevoThunderbirdTests
         public void RelaysTheAddOnMessagesToThePage()
         {
             using (BridgeRun bridge = new BridgeRun())
-            using (ClientWebSocket page = bridge.OpenPage(PageOrigin))
             {
-                Assert.Equal("CONNEXION_OK", Receive(page));
-                bridge.ToBridge("TEXT:Bonjour à tous");
-                Assert.Equal("TEXT:Bonjour à tous", Receive(page));
-                bridge.ToBridge("PB_REMPLACEMENT:texte corrigé");
-                Assert.Equal("PB_REMPLACEMENT", Receive(page));
-                Assert.Equal("texte corrigé", Receive(page));
+                // A message that comes before the page has connected is dropped, and the bridge goes on.
+                bridge.CreateNewWindow("fr");
+                bridge.ToBridge("TEXT:avant la page");
+                Assert.False(bridge.Process.WaitForExit(1000));
+                using (ClientWebSocket page = bridge.OpenPage(PageOrigin))
+                {
+                    Assert.Equal("CONNEXION_OK", Receive(page));
+                    bridge.ToBridge("TEXT:Bonjour à tous");
+                    Assert.Equal("TEXT:Bonjour à tous", Receive(page));
+                    bridge.ToBridge("PB_REMPLACEMENT:texte corrigé");
+                    Assert.Equal("PB_REMPLACEMENT", Receive(page));
+                    Assert.Equal("texte corrigé", Receive(page));
+                }
             }
         }
 

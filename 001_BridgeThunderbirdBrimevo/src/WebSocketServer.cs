@@ -106,8 +106,8 @@ namespace BridgeThunderbirdBrimevo
             if (message.StartsWith("PB_REMPLACEMENT:"))
             {
                 String replacementText = message.Substring(16, message.Length - 16);
-                SocketClient.Send("PB_REMPLACEMENT");
-                SocketClient.Send(replacementText);
+                SocketClient?.Send("PB_REMPLACEMENT");
+                SocketClient?.Send(replacementText);
             }
             else if (message.StartsWith("FOCUS_CHECK_TEXT"))
             {
@@ -115,8 +115,8 @@ namespace BridgeThunderbirdBrimevo
             }
             else
             {
-                // Throws if no page has connected yet, since SocketClient is still null.
-                SocketClient.Send(message);
+                // Dropped while no page has connected yet, since SocketClient is still null.
+                SocketClient?.Send(message);
             }
         }
 
