@@ -40,6 +40,8 @@ namespace BridgeThunderbirdBrimevo
             }
             catch (Exception)
             {
+                // Without the add-on there is nothing to relay, and Main would wait on the console forever.
+                Environment.Exit(1);
             }
         }
 
