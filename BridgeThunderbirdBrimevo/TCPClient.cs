@@ -3,8 +3,6 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Timers;
-using Timer = System.Threading.Timer;
 
 namespace BridgeThunderbirdBrimevo
 {
