@@ -122,14 +122,13 @@ namespace BridgeThunderbirdBrimevo
 
         public static Int32 GeneratePort()
         {
-            Int32 Port = 26250;
             var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             // Binding to port 0 lets the OS pick a free port; the socket is closed at once, so the
             // port is only likely, not certain, to stay free.
             socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), 0));
-            Port = ((IPEndPoint)socket.LocalEndPoint).Port;
+            Int32 port = ((IPEndPoint)socket.LocalEndPoint).Port;
             socket.Close();
-            return Port;
+            return port;
         }
     }
 }
